@@ -94,6 +94,7 @@ namespace HedgeSetup {
         /// 30 s, logged in full, shown exactly as run.
         /// </summary>
         public AdbResult Run(string arguments) { return Run(arguments, 30, false, null); }
+        public AdbResult Run(string arguments, int timeoutSeconds) { return Run(arguments, timeoutSeconds, false, null); }
 
         /// <summary>
         /// With no pinned serial, adb picks the single attached device itself and fails when there
@@ -136,6 +137,7 @@ namespace HedgeSetup {
 
         // Send an explicit broadcast to Hedge's setup receiver, the payload as base64 JSON,
         // and decode the base64 JSON it hands back in the result data.
+        public Dictionary<string, object> Broadcast(string action) { return Broadcast(action, null, 30); }
         public Dictionary<string, object> Broadcast(string action, Dictionary<string, object> payload, int timeoutSeconds) {
             // 268435488 is 0x10000020, the same flags the fake phone echoes back. -n addresses the
             // receiver explicitly.

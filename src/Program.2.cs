@@ -52,7 +52,7 @@ namespace HedgeSetup
             "\n" +
             "Exit codes: 0 done, 1 failed, 2 bad arguments or settings, 3 phone already set up.\n" +
             "From cmd.exe use \"start /wait HedgeSetup.exe ...\" to wait for the exit code.\n" +
-            "The headless settings file is described in installer/README.md (example-settings.json).\n";
+            "The headless settings file is described in README.md (example-settings.json).\n";
 
         /// <summary>
         /// Without this Windows scales the window as a bitmap on high-DPI screens and the wizard
