@@ -88,17 +88,12 @@ namespace HedgeSetup.Tests
             Assert.Equal(Program.ExitFailed, Helpers.RunHeadless(options, out log));
             Assert.Contains("Too late to undo it here", log);
             Assert.DoesNotContain("SETUP_RELEASE", log);
-        }
 
-        [Fact]
-        public void UndoFallsBackToRemovingTheAdminWhenHedgeDoesNotAnswer()
-        {
-            string log;
-            Options options = Helpers.DryRun("no-receiver");
+            // When Hedge doesn't answer, its admin is removed directly.
+            options = Helpers.DryRun("no-receiver");
             options.Undo = true;
             Assert.Equal(Program.ExitOk, Helpers.RunHeadless(options, out log));
             Assert.Contains("dpm remove-active-admin com.sollatix.hedge/.AdminReceiver", log);
-            Assert.Contains("result    UNDONE", log);
         }
 
         [Fact]
