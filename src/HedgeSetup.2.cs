@@ -363,7 +363,7 @@ namespace HedgeSetup
                     return new Apk
                     {
                         Flavor = flavor,
-                        VersionCode = 13,
+                        VersionCode = flavor == "full" ? Version.FullVersionCode : Version.CoreVersionCode,
                         VersionName = "1.0.3",
                         Bytes = memory.ToArray(),
                         Origin = "built into this tool"
