@@ -63,12 +63,9 @@ namespace HedgeSetup.Tests
             var choices = new Choices { ManagerEmail = "me@example.com" };
             var answers = new Answers();
             answers.OnStep = id => { if (id == "enrol") choices.Location = true; };
-            var lines = new List<string>();
-            System.Action<string> written = line => lines.Add(line);
-            Log.Written += written;
-            try { NewEngine(null, answers, choices).Run(); } finally { Log.Written -= written; }
-            Assert.Contains(lines, line => line.Contains("The server picked the full build but core is installed; switching."));
-            Assert.Contains(lines, line => line.Contains("install -r -t \"") && line.Contains("hedge-full-13.apk"));
+            string log = Helpers.Logged(() => NewEngine(null, answers, choices).Run());
+            Assert.Contains("The server picked the full build but core is installed; switching.", log);
+            Assert.Matches("install -r -t \"[^\"]*hedge-full-13.apk\"", log);
         }
 
         [Fact]

@@ -6,19 +6,23 @@ namespace HedgeSetup.Tests
     /// <summary>--headless, --status and --undo through Headless.Run, against the pretend phone and server.</summary>
     public class HeadlessTests
     {
-        static int Setup(string traits, out string log)
+        static Options SetupOptions(string traits)
         {
             Options options = Helpers.DryRun(traits);
             options.Headless = Path.Combine(Helpers.Root, "example-settings.json");
-            return Helpers.RunHeadless(options, out log);
+            return options;
+        }
+
+        static int Setup(string traits, out string log)
+        {
+            return Helpers.RunHeadless(SetupOptions(traits), out log);
         }
 
         [Fact]
         public void SetupRunsEveryStepAndEndsDone()
         {
             string log, file = Path.GetTempFileName();
-            Options options = Helpers.DryRun(null);
-            options.Headless = Path.Combine(Helpers.Root, "example-settings.json");
+            Options options = SetupOptions(null);
             options.LogPath = file;
             Assert.Equal(Program.ExitOk, Helpers.RunHeadless(options, out log));
             foreach (SetupStep step in Engine.Steps) Assert.Contains("(" + step.Id + ")", log);

@@ -40,14 +40,23 @@ namespace HedgeSetup.Tests
             }
         }
 
-        /// <summary>Headless.Run as Main calls it, with what it logged.</summary>
-        public static int RunHeadless(Options options, out string log)
+        /// <summary>What the program logs while the action runs.</summary>
+        public static string Logged(Action action)
         {
             var lines = new StringBuilder();
             Action<string> written = line => lines.AppendLine(line);
             Log.Written += written;
-            try { return Headless.Run(options); }
-            finally { Log.Written -= written; log = lines.ToString(); }
+            try { action(); }
+            finally { Log.Written -= written; }
+            return lines.ToString();
+        }
+
+        /// <summary>Headless.Run as Main calls it, with what it logged.</summary>
+        public static int RunHeadless(Options options, out string log)
+        {
+            int exit = 0;
+            log = Logged(() => exit = Headless.Run(options));
+            return exit;
         }
 
         public static Options DryRun(string traits)
