@@ -600,8 +600,9 @@ namespace HedgeSetup
             if (apk.VersionCode > 0 && apk.VersionCode <= phone.HedgeVersionCode) return "Hedge is up to date (version " + phone.HedgeVersionCode + ").";
             string path = Path.Combine(Path.GetTempPath(), "hedge-" + flavor + "-" + apk.VersionCode + ".apk");
             if (!adb.IsDryRun) File.WriteAllBytes(path, apk.Bytes);
-            AdbResult result = adb.Install(path);
-            if (!adb.IsDryRun) { try { File.Delete(path); } catch (IOException) { } }
+            AdbResult result;
+            try { result = adb.Install(path); }
+            finally { if (!adb.IsDryRun) { try { File.Delete(path); } catch (IOException) { } } }
             if (!result.Ok || !(result.Output ?? "").Contains("Success"))
                 throw new SetupException("The update didn't install", "The phone said: " + result.Output);
             return "Updated Hedge to version " + apk.VersionCode + ". The locks stayed on throughout.";

@@ -242,7 +242,7 @@ namespace HedgeSetup {
             // Missing sections read as null and fall back to the defaults below instead of
             // failing.
             var s = Json.Obj(file, "settings") ?? new Dictionary<string, object>();
-            c.Wifi = Json.Str(s, "wifi") ?? "off";
+            c.Wifi = Json.Str(s, "wifi") ?? "on";
             c.MobileData = Json.Str(s, "mobile_data") ?? "blocked";
             c.DataAllowedApps = Json.StrList(s, "data_allowed_apps");
             var web = Json.Obj(s, "websites");

@@ -56,7 +56,7 @@ namespace HedgeSetup.Tests
             Dictionary<string, object> file;
             Choices choices = Choices.Load(Helpers.WriteSettings("{\"settings\": {\"websites\": {\"mode\": \"allowlist\", \"allow\": [\"https://WWW.Example.com/page\"]}, " +
                 "\"monitoring\": {\"location\": \"yes\"}}}"), out file);
-            Assert.Equal("off", choices.Wifi);
+            Assert.Equal("on", choices.Wifi);
             Assert.Equal("blocked", choices.FactoryReset);
             Assert.Equal(new[] { "www.example.com" }, choices.WebsitesAllow);
             Assert.Equal("core", choices.Flavor);
