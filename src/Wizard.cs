@@ -338,7 +338,7 @@ namespace HedgeSetup {
         #region Building a page ---------------------------------------------
 
         /// <summary>The width a label on the current page can use.</summary>
-        private int Width0 {
+        private int PageWidth {
             // Leaves room for the vertical scroll bar even when none is shown, so labels don't
             // change width when the page grows long enough to scroll.
             get { return content.Width - content.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - Theme.S(8); }
@@ -426,7 +426,7 @@ namespace HedgeSetup {
             // Width is capped at the page width so the row wraps its controls instead of growing
             // sideways.
             return new FlowLayoutPanel {
-                MaximumSize = new Size(Width0, 0), FlowDirection = FlowDirection.LeftToRight,
+                MaximumSize = new Size(PageWidth, 0), FlowDirection = FlowDirection.LeftToRight,
                 WrapContents = true, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Margin = Theme.P(0, 4, 0, 4), Padding = new Padding(0), BackColor = Color.Transparent
             };
@@ -436,7 +436,7 @@ namespace HedgeSetup {
             var label = new Label {
                 Text = text, AutoSize = true, Font = font, ForeColor = color,
                 Margin = margin,
-                MaximumSize = new Size(Width0 - indent, 0), BackColor = Color.Transparent,
+                MaximumSize = new Size(PageWidth - indent, 0), BackColor = Color.Transparent,
                 UseMnemonic = false   // so an "&" in the text shows as one, not an invisible mnemonic
             };
             parent.Controls.Add(label);
@@ -468,7 +468,7 @@ namespace HedgeSetup {
                 // The width left for the text is the page width less the bullet column, and less
                 // the indent when the list sits inside a nested panel.
                 row.Controls.Add(new Label {
-                    Text = text, AutoSize = true, MaximumSize = new Size(Width0 - Theme.S(30) - (parent == stack ? 0 : Theme.S(28)), 0),
+                    Text = text, AutoSize = true, MaximumSize = new Size(PageWidth - Theme.S(30) - (parent == stack ? 0 : Theme.S(28)), 0),
                     Margin = new Padding(0), UseMnemonic = false
                 }, 1, 0);
                 parent.Controls.Add(row);
@@ -499,7 +499,7 @@ namespace HedgeSetup {
             var link = new LinkLabel {
                 Text = text, AutoSize = true, Margin = Theme.P(0, 0, 0, 8),
                 LinkColor = Theme.Green, ActiveLinkColor = Theme.GreenDark,
-                MaximumSize = new Size(Width0, 0)
+                MaximumSize = new Size(PageWidth, 0)
             };
             link.LinkClicked += delegate { OpenUrl(url); };
             parent.Controls.Add(link);
@@ -516,7 +516,7 @@ namespace HedgeSetup {
         /// <summary>A bordered area to put text and buttons in under a heading.</summary>
         private FlowLayoutPanel Box(Control parent, Color background, Color border) {
             var panel = new Panel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                BackColor = background, Padding = Theme.P(14, 12, 14, 6), Margin = Theme.P(0, 6, 0, 12), MinimumSize = new Size(Width0, 0) };
+                BackColor = background, Padding = Theme.P(14, 12, 14, 6), Margin = Theme.P(0, 6, 0, 12), MinimumSize = new Size(PageWidth, 0) };
             panel.Paint += (sender, e) => {
                 using (var pen = new Pen(border)) e.Graphics.DrawRectangle(pen, 0, 0, panel.Width - 1, panel.Height - 1);
             };
@@ -613,7 +613,7 @@ namespace HedgeSetup {
             brands.Controls.Add(new Label { Text = "My phone is a", AutoSize = true, Margin = Theme.P(0, 6, 10, 0) });
             var instructions = Box(stack, Theme.Sidebar, Theme.Border);
             var stepsText = BoxText(instructions, "", Theme.Body, Theme.Text);
-            var driver = new LinkLabel { AutoSize = true, LinkColor = Theme.Green, Margin = Theme.P(0, 2, 0, 8), MaximumSize = new Size(Width0 - Theme.S(30), 0) };
+            var driver = new LinkLabel { AutoSize = true, LinkColor = Theme.Green, Margin = Theme.P(0, 2, 0, 8), MaximumSize = new Size(PageWidth - Theme.S(30), 0) };
             instructions.Controls.Add(driver);
             // The link's target changes with the brand, so it is read from Tag when the link is
             // clicked.
@@ -929,13 +929,13 @@ namespace HedgeSetup {
 
             var list = new TextBox {
                 Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true,
-                Width = Width0 - Theme.S(24), Height = Theme.S(130),
+                Width = PageWidth - Theme.S(24), Height = Theme.S(130),
                 Font = Theme.Body, Text = string.Join(Environment.NewLine, choices.WebsitesAllow)
             };
             list.Margin = Theme.P(0, 4, 0, 4);
             Note(listPanel, "Add common needs:", 0);
             var presets = Row();
-            presets.MaximumSize = new Size(Width0 - Theme.S(24), 0);
+            presets.MaximumSize = new Size(PageWidth - Theme.S(24), 0);
             listPanel.Controls.Add(presets);
             foreach (var preset in Choices.WebsitePresets) {
                 var names = preset.Names;
@@ -1013,7 +1013,7 @@ namespace HedgeSetup {
             Note(stack, "Essentials only keeps the phone, messages, contacts, camera, clock, calculator, calendar and photos, and hides the rest.", 0);
 
             grid = new DataGridView {
-                Width = Width0, Height = Theme.S(300),
+                Width = PageWidth, Height = Theme.S(300),
                 AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,
                 AllowUserToResizeColumns = false, RowHeadersVisible = false,
                 SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false,
@@ -1273,7 +1273,7 @@ namespace HedgeSetup {
             int row = 0;
             foreach (var item in rows) {
                 table.Controls.Add(new Label { Text = item.Key, AutoSize = true, ForeColor = Theme.Muted, Margin = Theme.P(0, 3, 8, 7), UseMnemonic = false }, 0, row);
-                table.Controls.Add(new Label { Text = item.Value, AutoSize = true, MaximumSize = new Size(Width0 - Theme.S(210), 0), Margin = Theme.P(0, 3, 0, 7), UseMnemonic = false }, 1, row);
+                table.Controls.Add(new Label { Text = item.Value, AutoSize = true, MaximumSize = new Size(PageWidth - Theme.S(210), 0), Margin = Theme.P(0, 3, 0, 7), UseMnemonic = false }, 1, row);
                 row++;
             }
             stack.Controls.Add(table);
@@ -1342,7 +1342,7 @@ namespace HedgeSetup {
                 Text = "Show details", AutoSize = true, LinkColor = Theme.Green, Margin = Theme.P(0, 6, 0, 4)
             };
             stack.Controls.Add(toggle);
-            logBox.Width = Width0;
+            logBox.Width = PageWidth;
             logBox.Height = Theme.S(220);
             logBox.Visible = false;
             // Fills in the lines logged before the box was shown. Later lines come in through the
@@ -1496,7 +1496,7 @@ namespace HedgeSetup {
             stack.Controls.Add(linkRow);
             var link = new LinkLabel {
                 Text = claimUrl ?? "", AutoSize = true, LinkColor = Theme.Green, Font = Theme.BodyBold,
-                Margin = Theme.P(0, 8, 12, 0), MaximumSize = new Size(Width0 - Theme.S(120), 0)
+                Margin = Theme.P(0, 8, 12, 0), MaximumSize = new Size(PageWidth - Theme.S(120), 0)
             };
             link.LinkClicked += delegate { OpenUrl(claimUrl); };
             linkRow.Controls.Add(link);
@@ -1543,7 +1543,7 @@ namespace HedgeSetup {
             // Undone has no builder in ShowPage, so the page starts empty and is filled here.
             ShowPage(Page.Undone);
             Title("Undoing the setup");
-            var we = Para("Keep the phone plugged in. This takes a few seconds.");
+            var waiting = Para("Keep the phone plugged in. This takes a few seconds.");
             back.Visible = false;
             next.Enabled = false;
             next.Text = "Close";
@@ -1551,7 +1551,7 @@ namespace HedgeSetup {
             try {
                 // The undo runs on a worker thread, and the page is filled in after it returns.
                 List<string> lines = await Task.Run(() => Engine.Undo(adb, server, true));
-                stack.Controls.Remove(we);
+                stack.Controls.Remove(waiting);
                 // The heading is first, added when the "Undoing" page was built; rewrite it.
                 ((Label)stack.Controls[0]).Text = "Setup undone";
                 Bullets(stack, lines.ToArray());
@@ -1560,10 +1560,10 @@ namespace HedgeSetup {
                 engine = null;
                 AddButton(Buttons(stack), "Start over", false, delegate { phone = null; appsReadyFor = null; ShowPage(Page.Connect); });
             } catch (SetupException e) {
-                stack.Controls.Remove(we);
+                stack.Controls.Remove(waiting);
                 ShowError(stack, e.Title, e.Message);
             } catch (Exception e) {
-                stack.Controls.Remove(we);
+                stack.Controls.Remove(waiting);
                 ShowError(stack, "Something went wrong", e.Message);
             }
             // The log is offered whether the undo worked or failed.
