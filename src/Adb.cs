@@ -203,8 +203,7 @@ namespace HedgeSetup {
         /// Downloads the zip, keeps only adb.exe and its two DLLs, and returns the path to adb.exe.
         /// </summary>
         public static string Download() {
-            string url = ZipUrl;
-            Log.Write("adb", "Downloading Google's Android Platform Tools from " + url);
+            Log.Write("adb", "Downloading Google's Android Platform Tools from " + ZipUrl);
             // TLS 1.2 is added with |=, keeping whatever protocols are already enabled; .NET 4.5
             // does not enable it by default.
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
@@ -212,7 +211,7 @@ namespace HedgeSetup {
             // download succeeded.
             string temp = System.IO.Path.GetTempFileName();
             try {
-                using (var client = new System.Net.WebClient()) client.DownloadFile(url, temp);
+                using (var client = new System.Net.WebClient()) client.DownloadFile(ZipUrl, temp);
                 System.IO.Directory.CreateDirectory(Folder);
                 using (var zip = System.IO.Compression.ZipFile.OpenRead(temp)) {
                     foreach (string need in new[] { "AdbWinApi.dll", "AdbWinUsbApi.dll", "adb.exe" }) {
@@ -240,7 +239,7 @@ namespace HedgeSetup {
     }
 
     // --dry-run's phone: the same strings a real device answers with, driven off
-    // --pretend-phone traits, so every branch of the flow can be tried without
+    // --fake-phone traits, so every branch of the flow can be tried without
     // plugging anything in.
     internal sealed class FakePhone {
         /// <summary>
@@ -260,8 +259,7 @@ namespace HedgeSetup {
             // Traits may be separated by commas, spaces or both. A null string means a stock
             // phone: Android 13, nothing installed.
             foreach (string raw in (traits ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)) {
-                string t = raw;
-                switch (t) {
+                switch (raw) {
                 case "hedge": installed = owner = enrolled = true; settingsVersion = 1; break;
                 // armed also implies hedge's installed, owner and enrolled state, with a later
                 // settings version.
@@ -353,12 +351,12 @@ namespace HedgeSetup {
             if (a.Contains(".STATUS")) {
                 var apps = new List<object>(System.Linq.Enumerable.Select(
                     System.Linq.Enumerable.Where(System.Array.ConvertAll(LauncherApps, c => c.Split('/')[0]), p => !removed.Contains(p)),
-                    package => (object)new Dictionary<string, object> { { "package", package }, { "label", Choices.FriendlyName(package) }, { "hidden", enrolled && allowed != null && !allowed.Contains(package) && !package.Contains("dialer") && !package.Contains("messaging") && package != "com.android.settings" } }));
+                    package => new Dictionary<string, object> { { "package", package }, { "label", Choices.FriendlyName(package) }, { "hidden", enrolled && allowed != null && !allowed.Contains(package) && !package.Contains("dialer") && !package.Contains("messaging") && package != "com.android.settings" } }));
                 r = new Dictionary<string, object> { { "ok", true }, { "version_code", FakeVersionCode }, { "flavor", "core" }, { "device_owner", owner }, { "enrolled", enrolled }, { "armed", armed }, { "settings_version", settingsVersion }, { "launcher_apps", apps }, { "last_sync_at", enrolled ? "2026-11-14T08:15:00Z" : null }, { "last_sync_ok", enrolled } };
             } else if (a.Contains(".ENROL")) {
                 // Decodes the same base64 payload Broadcast sent, keeping the settings version and
                 // allowed apps for later STATUS answers.
-                var settings = Json.ParseObject(Encoding.UTF8.GetString(Convert.FromBase64String(System.Text.RegularExpressions.Regex.Match(a, @"--es payload (\S+)").Groups[1].Value)));
+                var settings = Json.ParseObject(Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(a, @"--es payload (\S+)").Groups[1].Value)));
                 var s = Json.Obj(settings, "settings");
                 settingsVersion = Json.Int(s, "version", 0);
                 allowed = Json.StrList(Json.Obj(s, "apps"), "allowed");

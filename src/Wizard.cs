@@ -414,12 +414,11 @@ namespace HedgeSetup {
         }
 
         private static FlowLayoutPanel Flow() {
-            var panel = new FlowLayoutPanel {
+            return new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, WrapContents = false,
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Margin = new Padding(0), Padding = new Padding(0), BackColor = Color.Transparent
             };
-            return panel;
         }
 
         private FlowLayoutPanel Row() {
@@ -625,13 +624,11 @@ namespace HedgeSetup {
                 driver.Tag = help.Value;
             };
             foreach (var name in new[] { "Pixel", "Samsung", "Motorola", "Other" }) {
-                // Copies the loop variable so each handler remembers its own brand.
-                string choice = name;
                 var radio = new RadioButton {
                     Text = name == "Other" ? "Other brand" : name, AutoSize = true,
                     Checked = brand == name, Margin = Theme.P(0, 4, 14, 0)
                 };
-                radio.CheckedChanged += delegate { if (radio.Checked) { brand = choice; showBrand(); } };
+                radio.CheckedChanged += delegate { if (radio.Checked) { brand = name; showBrand(); } };
                 brands.Controls.Add(radio);
             }
             showBrand();
@@ -917,8 +914,7 @@ namespace HedgeSetup {
             Heading("Websites");
             var sites = Flow();
             stack.Controls.Add(sites);
-            FlowLayoutPanel listPanel = null;
-            listPanel = Flow();
+            var listPanel = Flow();
             Radio(sites, "Any website", "No list: every website works whenever the phone has internet.",
                   choices.WebsitesMode == "any", delegate { choices.WebsitesMode = "any"; listPanel.Enabled = false; });
             Radio(sites, "Only websites on my list", "Everything else fails to open, in every app, on Wi-Fi and mobile data.",
@@ -1185,18 +1181,16 @@ namespace HedgeSetup {
             var loosen = Flow();
             self.Controls.Add(loosen);
             foreach (int hours in Choices.LoosenDelays) {
-                int value = hours;
                 Radio(loosen, Texts.Delay(hours) + (hours == 24 ? " (recommended)" : ""), null,
-                      choices.LoosenDelayHours == hours, delegate { choices.LoosenDelayHours = value; });
+                      choices.LoosenDelayHours == hours, delegate { choices.LoosenDelayHours = hours; });
             }
             Note(self, "For example turning Wi-Fi on, adding a website or showing an app. Shortening this waiting time later also waits.", 0);
             Heading(self, "Wait before a pause starts");
             var pause = Flow();
             self.Controls.Add(pause);
             foreach (int minutes in Choices.PauseDelays) {
-                int value = minutes;
                 Radio(pause, Texts.DelayMinutes(minutes) + (minutes == 60 ? " (recommended)" : ""), null,
-                      choices.PauseDelayMinutes == minutes, delegate { choices.PauseDelayMinutes = value; });
+                      choices.PauseDelayMinutes == minutes, delegate { choices.PauseDelayMinutes = minutes; });
             }
             Note(self, "A pause lifts the internet locks for 15 minutes to 4 hours, then they come back by themselves.", 0);
 
@@ -1325,7 +1319,6 @@ namespace HedgeSetup {
                 stack.Controls.Add(table);
                 stepRows[step.Id] = new KeyValuePair<StatusDot, Label>(dot, detail);
             }
-            sayBox = null;
             var box = Box(stack, Theme.GreenLight, Theme.Border);
             // Keeps the bordered outer panel so Say can scroll it into view.
             sayBox = (Panel)box.Parent;
@@ -1380,8 +1373,7 @@ namespace HedgeSetup {
             // Only the first button is drawn as the primary one.
             bool first = true;
             foreach (var pair in buttons) {
-                var action = pair.Value;
-                AddButton(sayButtons, pair.Key, first, delegate { action(); });
+                AddButton(sayButtons, pair.Key, first, pair.Value);
                 first = false;
             }
             sayButtons.Visible = buttons.Length > 0;
@@ -1408,7 +1400,7 @@ namespace HedgeSetup {
             public void Say(string title, string text) { OnWindow(() => wizard.Say(title, text)); }
 
             public bool WaitForAccountsRemoved(List<string> accounts) {
-                var answer = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                var answer = new TaskCompletionSource<bool>();
                 OnWindow(delegate {
                     wizard.Say("Take the accounts off the phone",
                         "Android only lets Hedge in while the phone has no accounts. The accounts screen is open "
@@ -1425,7 +1417,7 @@ namespace HedgeSetup {
             }
 
             public string AskTestCall(CallingState before, CallingState after) {
-                var answer = new System.Threading.Tasks.TaskCompletionSource<string>();
+                var answer = new TaskCompletionSource<string>();
                 OnWindow(delegate {
                     wizard.Say("Make a test call",
                         "Before setup: " + before.Plain + "\nNow: " + after.Plain + "\n\n"
