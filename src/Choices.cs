@@ -138,7 +138,7 @@ namespace HedgeSetup {
 
         public Dictionary<string, object> EnrolRequest(PhoneReport phone) {
             return new Dictionary<string, object> {
-                {"setup_version", "1.0.0"},
+                {"setup_version", Version.Current},
                 {"device", phone.DeviceJson()},
                 {"settings", SettingsDocument(phone)},
                 {"manager", ManagerJson()},

@@ -102,7 +102,7 @@ namespace HedgeSetup
                 request.Timeout = TimeoutMs;
                 request.ReadWriteTimeout = TimeoutMs;
                 request.Accept = "application/json";
-                request.UserAgent = "HedgeSetup/1.0.0";
+                request.UserAgent = "HedgeSetup/" + Version.Current;
                 request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 if (token != null)
                     request.Headers[System.Net.HttpRequestHeader.Authorization] = "Bearer " + token;
@@ -296,7 +296,7 @@ namespace HedgeSetup
             // read.
             request.Timeout = TimeoutMs * 4;
             request.ReadWriteTimeout = TimeoutMs * 4;
-            request.UserAgent = "HedgeSetup/1.0.0";
+            request.UserAgent = "HedgeSetup/" + Version.Current;
             // Unlike Send, this throws on any failure, including 4xx and 5xx answers. Choose
             // catches those failures.
             using (System.Net.WebResponse response = request.GetResponse())

@@ -266,7 +266,7 @@ namespace HedgeSetup {
                 sideLabels.Add(label);
                 y += Theme.S(34);
             }
-            var version = new Label { Text = "Hedge Setup 1.0.0", AutoSize = true, Font = Theme.Small,
+            var version = new Label { Text = "Hedge Setup " + Version.Current, AutoSize = true, Font = Theme.Small,
                 ForeColor = Theme.Muted, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             sidebar.Controls.Add(version);
             sidebar.Resize += delegate { version.Location = new Point(Theme.S(24), sidebar.Height - version.Height - Theme.S(16)); };
@@ -674,8 +674,7 @@ namespace HedgeSetup {
         private void BuildDownloadTools() {
             Para("This computer needs Google's Android Platform Tools to talk to phones over USB. "
                + "It's about 8 MB and only downloads once. Downloading it means you accept Google's terms.");
-            Link(stack, "Google's Platform Tools page and terms",
-                 "https://developer.android.com/tools/releases/platform-tools");
+            Link(stack, "Google's Platform Tools page and terms", PlatformTools.TermsUrl);
             var row = Buttons(stack);
             Button download = null;
             // The download runs on a worker thread. On success the Connect page is built again,
