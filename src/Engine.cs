@@ -449,7 +449,7 @@ namespace HedgeSetup
                 Regex.Matches(dumpsysUser ?? "", @"\b((?:no|disallow)_[a-z_]+)\b").Cast<Match>().Select(match => match.Groups[1].Value));
         }
 
-        // Checks what Android says is blocked, what Hedge says it has done and whether the phone can check in,
+        // 8. Checks what Android says is blocked, what Hedge says it has done and whether the phone can check in,
         // then collects the facts the last screen needs.
         private KeyValuePair<StepState, string> StepVerify()
         {
@@ -513,7 +513,7 @@ namespace HedgeSetup
             return Result(StepState.Done, "Hedge is in charge, registered and the locks are on.");
         }
 
-        // 8/9. Compare with this phone's own baseline: only a mobile service that got worse than before counts, and
+        // 9. Compare with this phone's own baseline: only a mobile service that got worse than before counts, and
         //    "No test call made" is never shown as a failure.
         private KeyValuePair<StepState, string> StepCalling()
         {

@@ -8,7 +8,7 @@ namespace HedgeSetup
 {
     /// <summary>
     /// Reads what the phone is: model, software, whether someone else manages it, what other
-    /// people or money-moving apps are on it, whether calling works. Turns that into a
+    /// users or apps are on it, whether calling works. Turns that into a
     /// plain-language verdict.
     /// </summary>
     internal static class PhoneReader
@@ -263,7 +263,7 @@ namespace HedgeSetup
                 + string.Join(", ", report.Apps.Select(app => app.Package + (app.AlwaysKept != null ? "*" : "") + (app.Hidden ? " [hidden]" : ""))) + "; * = always kept)");
         }
 
-        /// <summary>Why a package can't live somewhere, or null if it can.</summary>
+        /// <summary>Why a package is always kept on the phone, or null if it isn't.</summary>
         private static string AlwaysKeptReason(PhoneReport report, string package)
         {
             // The checks run in a fixed order, so a package that is both dialer and SMS app is
